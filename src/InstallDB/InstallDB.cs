@@ -49,7 +49,7 @@ namespace InstallDB
 			try
 			{
 				// 取得配置文件路径
-				System.IO.FileInfo info = new System.IO.FileInfo(Context.Parameters["targetdir"] + "web.config ");
+				System.IO.FileInfo info = new System.IO.FileInfo(Context.Parameters["targetdir"] + "web.config");
 				// 如果不存在则抛出异常
 				if (!info.Exists)
 					throw new System.Configuration.Install.InstallException("没有找到配置文件");
