@@ -31,7 +31,7 @@ namespace System.DirectoryServices
 		public PropertyCollection Properties { get; }
 
 		/// <summary>
-		/// 把条目和改过的属性写入文件夹
+		/// 把条目和读过或设过的属性写入文件夹
 		/// </summary>
 		public void CommitChanges()
 		{
