@@ -113,7 +113,7 @@ namespace InstallDB
 			foreach (DirectoryEntry child in root.Children)
 			{
 				if (child.SchemaClassName == "IIsWebServer")
-					intSiteID++;
+					intSiteID = Math.Max(intSiteID, int.Parse(child.Name));
 			}
 			return (intSiteID + 1).ToString();
 		}
@@ -130,9 +130,9 @@ namespace InstallDB
 			{
 				if (child.SchemaClassName == "IIsWebServer")
 				{
-					if (child.Properties["ServerBindings"].Value != null)
+					foreach (object binding in child.Properties["ServerBindings"])
 					{
-						string temp = child.Properties["ServerBindings"].Value.ToString();
+						string temp = binding.ToString();
 						int intPort = int.Parse(temp.Substring(temp.IndexOf(':') + 1, temp.LastIndexOf(':') - temp.IndexOf(':') - 1));
 						port = intPort > port ? intPort : port;
 					}

@@ -1,6 +1,6 @@
 // IIS 元数据库（Windows 上由 IIS 的 ADSI 提供程序在 IIS:// 下提供）的替身，只含 InstallDB 用到的成员。
 // 元数据库是当前目录下的文件夹：IIS://localhost/w3svc 即 IIS/localhost/w3svc，
-// 每个条目是一个文件夹，每个属性是其中的一个文件，条目的类保存在属性 KeyType 中。
+// 每个条目是一个文件夹，每个属性是其中的一个文件（多个值时每行一个），条目的类保存在属性 KeyType 中。
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +21,11 @@ namespace System.DirectoryServices
 		public DirectoryEntries Children
 		{
 			get { return new DirectoryEntries(strFolder); }
+		}
+
+		public string Name
+		{
+			get { return Path.GetFileName(strFolder); }
 		}
 
 		public string SchemaClassName
@@ -88,17 +93,26 @@ namespace System.DirectoryServices
 				if (!values.TryGetValue(propertyName, out value))
 				{
 					string strFile = Path.Combine(strFolder, propertyName);
-					values[propertyName] = value = new PropertyValueCollection { Value = File.Exists(strFile) ? File.ReadAllText(strFile) : null };
+					values[propertyName] = value = new PropertyValueCollection { Value = File.Exists(strFile) ? File.ReadAllLines(strFile) : null };
 				}
 				return value;
 			}
 		}
 	}
 
-	// 属性值（元数据库的属性在这里只有一个值）
-	public class PropertyValueCollection
+	// 属性值集合：Value 是一个值，或多个值的数组
+	public class PropertyValueCollection : CollectionBase
 	{
-		public object Value { get; set; }
+		public object Value
+		{
+			get { return Count == 0 ? null : Count == 1 ? InnerList[0] : InnerList.ToArray(); }
+			set
+			{
+				Clear();
+				if (value != null)
+					InnerList.AddRange(value as object[] ?? new[] { value });
+			}
+		}
 
 		public object this[int index]
 		{

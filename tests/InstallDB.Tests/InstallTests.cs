@@ -77,13 +77,13 @@ public class InstallTests : IDisposable
 	[Fact]
 	public void InstallTakesFreeNameAndNextPort()
 	{
-		Directory.CreateDirectory("IIS/localhost/w3svc/1");
-		File.WriteAllText("IIS/localhost/w3svc/1/KeyType", "IIsWebServer");
-		File.WriteAllText("IIS/localhost/w3svc/1/ServerComment", "NORRORIO-学校评价系统");
-		File.WriteAllText("IIS/localhost/w3svc/1/ServerBindings", ":8005:");
+		Directory.CreateDirectory("IIS/localhost/w3svc/2");
+		File.WriteAllText("IIS/localhost/w3svc/2/KeyType", "IIsWebServer");
+		File.WriteAllText("IIS/localhost/w3svc/2/ServerComment", "NORRORIO-学校评价系统");
+		File.WriteAllText("IIS/localhost/w3svc/2/ServerBindings", ":8005:\n:8009:");
 		Install();
-		Assert.Equal("NORRORIO-学校评价系统1", Site("2/ServerComment"));
-		Assert.Equal(":8006:", Site("2/ServerBindings"));
+		Assert.Equal("NORRORIO-学校评价系统1", Site("3/ServerComment"));
+		Assert.Equal(":8010:", Site("3/ServerBindings"));
 	}
 
 	[Fact]
