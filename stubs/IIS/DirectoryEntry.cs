@@ -4,6 +4,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace System.DirectoryServices
 {
@@ -42,8 +43,8 @@ namespace System.DirectoryServices
 		{
 			Directory.CreateDirectory(strFolder);
 			foreach (KeyValuePair<string, PropertyValueCollection> pair in Properties.values)
-				if (pair.Value.Value != null)
-					File.WriteAllText(Path.Combine(strFolder, pair.Key), pair.Value.Value.ToString());
+				if (pair.Value.Count > 0)
+					File.WriteAllText(Path.Combine(strFolder, pair.Key), string.Join("\n", pair.Value.Cast<object>()));
 		}
 	}
 
