@@ -12,7 +12,7 @@ namespace WebConfig
 		/// <param name="strMasterConnection">master 数据库的连接语句</param>
 		/// <param name="strConnection">新数据库的连接语句</param>
 		/// <returns>创建成功返回 true，连接或创建失败返回 false</returns>
-		public bool xa5604164af15cc61(string strMasterConnection, string strConnection)
+		public bool CreateDataBase(string strMasterConnection, string strConnection)
 		{
 			try
 			{

@@ -39,7 +39,7 @@ namespace InstallDB
 			base.Install(stateSaver);
 			#region 创建数据库部分
 			WebConfig.CreateTEDB create = new WebConfig.CreateTEDB();
-			if (!create.xa5604164af15cc61(GetConnectionString(null), GetConnectionString("eltdb")))
+			if (!create.CreateDataBase(GetConnectionString(null), GetConnectionString("eltdb")))
 			{
 				System.Windows.Forms.MessageBox.Show("创建数据库失败，请检查服务器地址、用户名和密码是否正确！", "创建数据库失败");
 			}

@@ -52,7 +52,7 @@ public class InstallTests : IDisposable
 	private bool CreateTEDB(string strPassword)
 	{
 		string strConnection = "server=" + strServer + ";database={0};User ID=sa;Password=" + strPassword;
-		return new WebConfig.CreateTEDB().xa5604164af15cc61(string.Format(strConnection, "master"), string.Format(strConnection, "eltdb"));
+		return new WebConfig.CreateTEDB().CreateDataBase(string.Format(strConnection, "master"), string.Format(strConnection, "eltdb"));
 	}
 
 	private static string Site(string strProperty)
