@@ -88,7 +88,7 @@ namespace InstallDB
 			string strSiteNametemp = "NORRORIO-学校评价系统";
 			int i = 1;
 			while (IsExist(strSiteName)) { strSiteName = strSiteNametemp + i.ToString(); i++; }
-			DirectoryEntry de = CreateNewSite(strSiteName, Context.Parameters["targetdir"]);
+			CreateNewSite(strSiteName, Context.Parameters["targetdir"]);
 			SetDirInfoAttr(Context.Parameters["targetdir"].ToString());
 		}
 
